@@ -1,7 +1,7 @@
 /*
  * Prints an existing PDF to a named printer, choosing the mechanism by operating system. On
  * Windows a PrintDocument asks for pages one at a time, and PdfiumPrinter rasterizes each page at
- * the printer's DPI. On macOS the file is handed to the lp command and its exit code is checked,
+ * the printer's DPI. On macOS and Linux the file is handed to the lp command and its exit code is checked,
  * while any other platform throws.
  */
 using System;
@@ -24,13 +24,13 @@ public static class PrinterService
         {
             PrintOnWindows(pdfFilePath, printerName);
         }
-        else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+        else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
             PrintOnMac(pdfFilePath, printerName);
         }
         else
         {
-            throw new PlatformNotSupportedException("Printing is only supported on Windows and macOS.");
+            throw new PlatformNotSupportedException("Printing is only supported on Windows, macOS and Linux.");
         }
     }
 
@@ -94,7 +94,7 @@ public static class PrinterService
         using var process = Process.Start(processStartInfo);
         if (process == null)
         {
-            throw new InvalidOperationException("Failed to start the native macOS 'lp' process.");
+            throw new InvalidOperationException("Failed to start the native 'lp' process.");
         }
 
         process.WaitForExit();
@@ -103,7 +103,7 @@ public static class PrinterService
         if (process.ExitCode != 0)
         {
             string errorDetails = process.StandardError?.ReadToEnd() ?? "Unknown CUPS error.";
-            throw new InvalidOperationException("macOS 'lp' utility failed to queue the file. Details: " + errorDetails);
+            throw new InvalidOperationException("'lp' utility failed to queue the file. Details: " + errorDetails);
         }
     }
 }

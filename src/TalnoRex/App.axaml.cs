@@ -14,6 +14,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Svg;
 
@@ -64,7 +65,7 @@ namespace TalnoRex
 
         private static IImage LoadSvg(string avaresUri)
         {
-            return new SvgImage { Source = SvgSource.Load(avaresUri) };
+            return new SvgImage { Source = SvgSource.Load(AssetLoader.Open(new Uri(avaresUri))) };
         }
     }
 

@@ -120,7 +120,7 @@ namespace TalnoRex
                 var tlg_dir = Path.Combine(AppService.GetTLGFolder(), AppService.GetAppProductName());
                 return tlg_dir;
             }
-            else if (OperatingSystem.IsMacOS())
+            else if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
             {
                 var tlg_dir = Path.GetDirectoryName(Environment.ProcessPath ?? string.Empty) ?? string.Empty;
                 return tlg_dir;

@@ -1,5 +1,6 @@
 /*
- * A static service sends form-encoded POSTs to one fixed endpoint, each naming an "action" and, in
+ * A static service sends form-encoded POSTs to one endpoint (CASHBOOK_SERVICE_URL, else the fixed
+ * default), each naming an "action" and, in
  * every case but the spec report, the workstation UUID. It turns the replies into workstation
  * settings, a check list, a full check layout, version data, or plain text and "OK" results. Every
  * request goes through the private Post helper, which yields an empty string on failure, so
@@ -28,7 +29,7 @@ public static class AuthService
     /// </summary>
     static AuthService()
     {
-        service_uri = "https://auth.example/atwsAuthService.php";
+        service_uri = Environment.GetEnvironmentVariable("CASHBOOK_SERVICE_URL") ?? "https://auth.example/atwsAuthService.php";
         Log.Debug($"Auth service: {service_uri}");
         _client = new HttpClient();
     }
