@@ -1,0 +1,72 @@
+// The rules the jobs rest on: token validity, MICR line, amount in words, reply parsing and
+// failure paths, and the font resolver's substitution.
+using PdfSharp.Fonts;
+using TalnoRex;
+
+public class RuleTests
+{
+    [Theory]
+    [InlineData("3f9a0c1d2e", true)]
+    [InlineData("NOT_REGISTERED", false)]
+    [InlineData("ALLUPPER", false)]
+    [InlineData("abc_def", false)]
+    [InlineData("", false)]
+    public void TokenValidity(string token, bool valid)
+    {
+        Assert.Equal(valid, Stub.CallPrivate(typeof(AppService), "IsTokenValid", token));
+        Assert.False((bool)Stub.CallPrivate(typeof(AppService), "IsTokenValid", new string('a', 51))!);
+    }
+
+    [Fact]
+    public void MicrLine_MapsSymbolsAndPrefixesTheNumber()
+    {
+        var check = new CheckInfo { CheckNumber = 1234, MICRline = "T123T O456O" };
+        Assert.Equal("c001234c A123A C456C", Stub.CallPrivate(typeof(CheckPrinter), "parseMicr", check));
+        check.MICRline = "a1";
+        Assert.Equal("c001234c b1c", Stub.CallPrivate(typeof(CheckPrinter), "parseMicr", check));
+    }
+
+    [Fact]
+    public void AmountInWords()
+    {
+        var words = (string)Stub.CallPrivate(typeof(CheckPrinter), "writtenAmount", 1234.56m)!;
+        Assert.StartsWith("One Thousand Two Hundred Thirty-four and 56/100 ---", words);
+        Assert.Equal(200, words.Length);
+        Assert.Equal("One Million Five", Stub.CallPrivate(typeof(CheckPrinter), "NumberToWords", 1000005));
+        Assert.Equal("zero", Stub.CallPrivate(typeof(CheckPrinter), "NumberToWords", 0));
+    }
+
+    [Fact]
+    public async Task ReplyParsing_ReadsWorkstationAndCheckFields()
+    {
+        Stub.Start();
+        var ws = (await AuthService.GetWorkStation(Stub.Uuid))!;
+        Assert.Equal((101, true, "Sample County", true, false), (ws.county_number, ws.check_printer_enabled, ws.county_name, ws.ATWS, ws.CBR));
+        var check = (await AuthService.GetCheck(Stub.Uuid, 1001))!;
+        Assert.Equal((1234.56m, "John Doe", true, 0), (check.PaymentAmount, check.Payee, check.PrintMICRline, check.MICRoffsetUpDown));
+        Assert.Null(await AuthService.GetCheck(Stub.Uuid, 9999));
+        Assert.Null(await AuthService.PreUpdate("unknown-workstation"));
+    }
+
+    [Fact]
+    public async Task FailurePath_OnEmptyOrErrorReply()
+    {
+        Stub.Start();
+        Assert.Null(await AuthService.ListChecks("unknown-workstation"));
+        Assert.Equal("NOT_REGISTERED", await AuthService.GetToken("unknown-workstation"));
+        Stub.Stop();
+        Assert.Null(await AuthService.GetWorkStation(Stub.Uuid));
+        Assert.Null(await AuthService.ListChecks(Stub.Uuid));
+        Assert.False(await AuthService.GetLock(Stub.Uuid, 1001));
+        Assert.Equal("", await AuthService.CheckPrinted(Stub.Uuid, 1001));
+    }
+
+    [Fact]
+    public void FontResolver_SubstitutesAnInstalledFaceAndSimulatesStyle()
+    {
+        var info = EZFontResolver.Get.ResolveTypeface("MICR", true, true)!;
+        Assert.NotEmpty(EZFontResolver.Get.GetFont(info.FaceName)!);
+        var regular = EZFontResolver.Get.ResolveTypeface("MICR", false, false)!;
+        Assert.False(regular.MustSimulateBold || regular.MustSimulateItalic);
+    }
+}
