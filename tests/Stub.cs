@@ -21,14 +21,24 @@ public static class Stub
     public static readonly string Root = FindRoot();
     public static readonly string Spool = Path.Combine(Path.GetTempPath(), "cashbook-test-spool");
     public static readonly string Uuid = HardwareService.GetSystemUuidNative();
-    const int Port = 18765;
+    static readonly int Port = FreePort();
     static Process? _service;
 
     static Stub()
     {
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Stop();
         Environment.SetEnvironmentVariable("CASHBOOK_SERVICE_URL", $"http://127.0.0.1:{Port}/atwsAuthService.php");
         Environment.SetEnvironmentVariable("CASHBOOK_SPOOL", Spool);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     static string FindRoot()
