@@ -44,13 +44,18 @@ namespace TalnoRex
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
 
-        public static string GetLogFilePath()
+        /// <summary>
+        /// Worked out, and its folder created, once per run: Log asks for it on every line.
+        /// </summary>
+        private static readonly Lazy<string> _logFilePath = new Lazy<string>(() =>
         {
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
                 Environment.SpecialFolderOption.Create), AppService.GetAppProductName());
             Directory.CreateDirectory(folder);
             return Path.Combine(folder, "cashbook.log");
-        }
+        });
+
+        public static string GetLogFilePath() => _logFilePath.Value;
 
         public static string GetCacheDirectory()
         {
