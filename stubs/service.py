@@ -89,6 +89,7 @@ def handle(f):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive: the client reuses its connection
     def reply(self, code, body):
         self.send_response(code)
         self.send_header("Content-Length", str(len(body)))
