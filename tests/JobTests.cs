@@ -50,6 +50,22 @@ public class JobTests
         Assert.Matches("^[0-9a-f]{32}$", AppService.Token);
     }
 
+    // The headless platform's launcher opens nothing, so this checks the token that goes into the URL;
+    // the URL reaching xdg-open is seen when running the client under Xvfb.
+    [AvaloniaFact]
+    public async Task Login_FetchesAFreshTokenForThePortal()
+    {
+        Stub.Start();
+        AppService.UUID = Stub.Uuid;
+        AppService.Token = "";
+        var window = new MainWindow();
+        window.Show();
+        Stub.Click(window, "LoginButton_Click");
+        await Stub.Until(() => AppService.Token.Length == 32);
+        Assert.Matches("^[0-9a-f]{32}$", AppService.Token);
+        window.Close();
+    }
+
     [AvaloniaFact]
     public async Task Settings_ListsPrintersAndStoresTheChosenOne()
     {
