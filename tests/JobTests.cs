@@ -1,5 +1,7 @@
 // One test per job of the client, run against the stub web service and the stub lp/lpstat.
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using TalnoRex;
 
 public class JobTests
@@ -109,14 +111,42 @@ public class JobTests
         window.Close();
     }
 
-    [Fact]
-    public async Task CheckLock_IsRefusedWhileAnotherWorkstationHoldsIt()
+    const string Other = "11111111-1111-1111-1111-111111111111";
+
+    [AvaloniaFact]
+    public async Task CheckQueue_AlertsWhenAnotherWorkstationHoldsTheCheck()
     {
         Stub.Start();
-        Assert.True(await AuthService.GetLock("11111111-1111-1111-1111-111111111111", 1001));
-        Assert.False(await AuthService.GetLock(Stub.Uuid, 1001));
-        Assert.True(await AuthService.ClearLock("11111111-1111-1111-1111-111111111111", 1001));
-        Assert.True(await AuthService.GetLock(Stub.Uuid, 1001));
+        AppService.UUID = Stub.Uuid;
+        Assert.True(await AuthService.GetLock(Other, 1001));
+        var window = new CheckQueueWindow();
+        window.Show();
+        await Stub.Until(() => window.Checks.Count == 3);
+        var list = window.GetVisualDescendants().OfType<ListBox>().Single();
+        list.SelectedItem = window.Checks[0];
+        Stub.Click(window, "Check_DoubleTapped", list);
+        await Stub.Until(() => window.OwnedWindows.OfType<AlertWindow>().Any());
+        Assert.Contains("1001 is locked", window.OwnedWindows.OfType<AlertWindow>().Single().Message);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CheckPreview_ClosedUnprintedReleasesTheLock()
+    {
+        Stub.Start();
+        AppService.UUID = Stub.Uuid;
+        Assert.True(await AuthService.GetLock(Stub.Uuid, 1002));
+        var window = new CheckPreviewWindow { Check = (await AuthService.GetCheck(Stub.Uuid, 1002))! };
+        window.Show();
+        Assert.False(await AuthService.GetLock(Other, 1002));
+        window.Close();
+        var released = false;
+        for (var i = 0; i < 100 && !released; i++)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            released = await AuthService.GetLock(Other, 1002);
+        }
+        Assert.True(released);
     }
 
     [Fact]

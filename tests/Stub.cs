@@ -89,9 +89,9 @@ public static class Stub
         Assert.True(condition());
     }
 
-    public static void Click(object window, string handler) =>
+    public static void Click(object window, string handler, object? sender = null) =>
         window.GetType().GetMethod(handler, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(window, new object?[] { null, null });
+            .Invoke(window, new object?[] { sender, null });
 
     public static object? CallPrivate(Type type, string method, params object[] args) =>
         type.GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args);
