@@ -111,14 +111,12 @@ public class JobTests
         window.Close();
     }
 
-    const string Other = "11111111-1111-1111-1111-111111111111";
-
     [AvaloniaFact]
     public async Task CheckQueue_AlertsWhenAnotherWorkstationHoldsTheCheck()
     {
         Stub.Start();
         AppService.UUID = Stub.Uuid;
-        Assert.True(await AuthService.GetLock(Other, 1001));
+        Assert.True(await AuthService.GetLock(Stub.OtherWorkstation, 1001));
         var window = new CheckQueueWindow();
         window.Show();
         await Stub.Until(() => window.Checks.Count == 3);
@@ -138,13 +136,13 @@ public class JobTests
         Assert.True(await AuthService.GetLock(Stub.Uuid, 1002));
         var window = new CheckPreviewWindow { Check = (await AuthService.GetCheck(Stub.Uuid, 1002))! };
         window.Show();
-        Assert.False(await AuthService.GetLock(Other, 1002));
+        Assert.False(await AuthService.GetLock(Stub.OtherWorkstation, 1002));
         window.Close();
         var released = false;
         for (var i = 0; i < 100 && !released; i++)
         {
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            released = await AuthService.GetLock(Other, 1002);
+            released = await AuthService.GetLock(Stub.OtherWorkstation, 1002);
         }
         Assert.True(released);
     }

@@ -11,10 +11,10 @@ public class RuleTests
     [InlineData("ALLUPPER", false)]
     [InlineData("abc_def", false)]
     [InlineData("", false)]
+    [InlineData("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", false)]
     public void TokenValidity(string token, bool valid)
     {
         Assert.Equal(valid, Stub.CallPrivate(typeof(AppService), "IsTokenValid", token));
-        Assert.False((bool)Stub.CallPrivate(typeof(AppService), "IsTokenValid", new string('a', 51))!);
     }
 
     [Fact]

@@ -21,6 +21,8 @@ public static class Stub
     public static readonly string Root = FindRoot();
     public static readonly string Spool = Path.Combine(Path.GetTempPath(), "cashbook-test-spool");
     public static readonly string Uuid = HardwareService.GetSystemUuidNative();
+    /// <summary>The active workstation of stubs/data.json, standing for another machine.</summary>
+    public const string OtherWorkstation = "11111111-1111-1111-1111-111111111111";
     static readonly int Port = FreePort();
     static Process? _service;
 
@@ -55,7 +57,7 @@ public static class Stub
         var data = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "data.json")))!;
         if (state != null)
         {
-            var ws = data["workstations"]!["11111111-1111-1111-1111-111111111111"]!.DeepClone();
+            var ws = data["workstations"]![OtherWorkstation]!.DeepClone();
             ws["active"] = state == "active";
             data["workstations"]![Uuid] = ws;
         }
