@@ -1,5 +1,9 @@
 // The rules the jobs rest on: token validity, MICR line, amount in words, reply parsing and
 // failure paths, and the font resolver's substitution.
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using PdfSharp.Fonts;
 using TalnoRex;
 
@@ -46,6 +50,17 @@ public class RuleTests
         Assert.Equal((1234.56m, "John Doe", true, 0), (check.PaymentAmount, check.Payee, check.PrintMICRline, check.MICRoffsetUpDown));
         Assert.Null(await AuthService.GetCheck(Stub.Uuid, 9999));
         Assert.Null(await AuthService.PreUpdate("unknown-workstation"));
+
+        var culture = CultureInfo.CurrentCulture;
+        var version = AppService.GetAppVersion();
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(version, AppService.GetAppVersion());
+            Assert.Equal(1.0f, (await AuthService.GetWorkStation(Stub.Uuid))!.version);
+            Assert.Equal(1.0f, (await AuthService.PreUpdate(Stub.Uuid))!.Version);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -59,6 +74,15 @@ public class RuleTests
         Assert.Null(await AuthService.ListChecks(Stub.Uuid));
         Assert.False(await AuthService.GetLock(Stub.Uuid, 1001));
         Assert.Equal("", await AuthService.CheckPrinted(Stub.Uuid, 1001));
+
+        // A server that takes the connection and never answers: the client's timeout is a failure too.
+        using var silent = new TcpListener(IPAddress.Loopback, Stub.Port);
+        silent.Start();
+        var client = typeof(AuthService).GetField("_client", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var original = client.GetValue(null);
+        client.SetValue(null, new HttpClient { Timeout = TimeSpan.FromMilliseconds(300) });
+        try { Assert.Equal("", await AuthService.GetToken(Stub.Uuid)); }
+        finally { client.SetValue(null, original); }
     }
 
     [Fact]

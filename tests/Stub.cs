@@ -23,7 +23,7 @@ public static class Stub
     public static readonly string Uuid = HardwareService.GetSystemUuidNative();
     /// <summary>The active workstation of stubs/data.json, standing for another machine.</summary>
     public const string OtherWorkstation = "11111111-1111-1111-1111-111111111111";
-    static readonly int Port = FreePort();
+    public static readonly int Port = FreePort();
     static Process? _service;
 
     static Stub()

@@ -65,7 +65,7 @@ namespace TalnoRex
             var version = entryAssembly.GetName().Version;
             if (version != null)
             {
-                appVer = float.Parse($"{version.Major}.{version.Minor}");
+                appVer = float.Parse($"{version.Major}.{version.Minor}", System.Globalization.CultureInfo.InvariantCulture);
             }
             return appVer;
         }

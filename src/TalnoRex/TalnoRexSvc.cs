@@ -36,8 +36,8 @@ public static class AuthService
 
     /// <summary>
     /// Returns the response body only for a success status code. A non-success status or any
-    /// exception other than cancellation gives an empty string. Only ListChecks passes a real token
-    /// here; all other callers use the default.
+    /// exception other than the caller's cancellation gives an empty string. Only ListChecks passes
+    /// a real token here; all other callers use the default.
     /// </summary>
     static async Task<string> Post(Dictionary<string, string> data, CancellationToken ct = default)
     {
@@ -56,10 +56,10 @@ public static class AuthService
             // comparisons in the others, so every caller's failure path starts here.
             return "";
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown rather than logged so that the watcher's poll can tell an
-            // aborted refresh from a failed one.
+            // The caller's cancellation is rethrown rather than logged so that the watcher's poll
+            // can tell an aborted refresh from a failed one; a client timeout is a failure.
             throw;
         }
         catch (Exception wex)
@@ -128,9 +128,9 @@ public static class AuthService
                 ret.name = data["name"]?.InnerText ?? "";
                 ret.check_printer = data["check_printer"]?.InnerText ?? "";
                 // Unlike county_number, version and auto_update are required: a missing element
-                // becomes "" and Parse throws, so the catch returns null. float.Parse uses the
-                // current culture's decimal separator.
-                ret.version = float.Parse(data["version"]?.InnerText ?? "");
+                // becomes "" and Parse throws, so the catch returns null. float.Parse reads a
+                // point as the decimal separator in every culture.
+                ret.version = float.Parse(data["version"]?.InnerText ?? "", System.Globalization.CultureInfo.InvariantCulture);
                 // The integer is mapped to a bool by nonzero test, so "1" and "2" both give true,
                 // "0" gives false, and non-numeric text throws.
                 ret.autoUpdate = Convert.ToBoolean(Int32.Parse(data["auto_update"]?.InnerText ?? ""));
@@ -515,7 +515,7 @@ public static class AuthService
                 return null;
             }
 
-            USV.Version = Convert.ToSingle(data["version"]?.InnerText ?? "");
+            USV.Version = Convert.ToSingle(data["version"]?.InnerText ?? "", System.Globalization.CultureInfo.InvariantCulture);
             USV.Location = data["location"]?.InnerText ?? "";
         }
         catch
@@ -527,7 +527,7 @@ public static class AuthService
     }
 
     /// <summary>
-    /// The version is formatted with the current culture and the raw reply text is returned, with
+    /// The version is formatted with a decimal point and the raw reply text is returned, with
     /// an empty string on failure.
     /// </summary>
     public static async Task<string> PostUpdate(string uuid, float version)
@@ -536,7 +536,7 @@ public static class AuthService
         {
             {"action", "postUpdate"},
             {"UUID",  uuid},
-            {"version", version.ToString() }
+            {"version", version.ToString(System.Globalization.CultureInfo.InvariantCulture) }
         });
 
         return raw;
@@ -597,7 +597,7 @@ public static class AuthService
 
     /// <summary>
     /// Returns the raw reply text. A null printer name is sent as an empty string, and the version
-    /// uses current-culture formatting.
+    /// is formatted with a decimal point.
     /// </summary>
     public static async Task<String> RegisterWorkstation(string uuid, 
                                                           string token, 
@@ -615,7 +615,7 @@ public static class AuthService
             { "code", registrationCode },
             { "name", workstationName },
             { "printer", printerName ?? string.Empty },
-            { "version", version.ToString() },
+            { "version", version.ToString(System.Globalization.CultureInfo.InvariantCulture) },
             { "CB", ((int)app).ToString() }
         };
 
