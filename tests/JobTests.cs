@@ -1,6 +1,7 @@
 // One test per job of the client, run against the stub web service and the stub lp/lpstat.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using TalnoRex;
 
@@ -26,6 +27,17 @@ public class JobTests
     }
 
     [AvaloniaFact]
+    public async Task Splash_ShowsTheFailureMessageWhenStartupFails()
+    {
+        Stub.Stop();
+        ProcessGuard.Shutdown();
+        var splash = new SplashScreen();
+        splash.Show();
+        await Stub.Until(() => splash.StatusText.StartsWith("Failed to load application."));
+        ProcessGuard.Shutdown();
+    }
+
+    [AvaloniaFact]
     public async Task Registration_RejectsEmptyFieldAndUnknownCode_ThenRegisters()
     {
         Stub.Start(null);
@@ -33,6 +45,12 @@ public class JobTests
         var window = new RegistrationWindow();
         Assert.Equal(new[] { "check-printer", "office-laser" }, window.Printers);
 
+        window.RegistrationCode = "NO-SUCH-CODE";
+        Stub.Click(window, "SubmitButton_Click");
+        await Stub.Until(() => !window.RegistrationInProgress);
+        Assert.Contains(window.GetLogicalDescendants().OfType<Label>(), l => l.Content as string == "A work station name is required.");
+
+        window.RegistrationCode = "";
         window.WorkstationName = "Counter 2";
         Stub.Click(window, "SubmitButton_Click");
         await Stub.Until(() => !window.RegistrationInProgress);

@@ -62,7 +62,7 @@ public partial class RegistrationWindow : Window
     }
 
     public static readonly StyledProperty<string> WorkstationNameErrorProperty =
-    AvaloniaProperty.Register<RegistrationWindow, string>(nameof(WorkstationNameErrorProperty), string.Empty);
+    AvaloniaProperty.Register<RegistrationWindow, string>(nameof(WorkstationNameError), string.Empty);
     public string WorkstationNameError
     {
         get => GetValue(WorkstationNameErrorProperty);

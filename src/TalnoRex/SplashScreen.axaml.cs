@@ -155,7 +155,7 @@ namespace TalnoRex
                 {
                     Log.Info("Exit for update.");
                 }
-                else if (result != StartupResult.Failed)
+                else if (result != StartupResult.Exit)
                 {
                     IsLoading = true;
                     StatusText = "Failed to load application. Contact Ralnenia Technologies for support.";
