@@ -81,11 +81,14 @@ public static class PrinterService
     {
         ProcessStartInfo processStartInfo = new ProcessStartInfo();
         processStartInfo.FileName = "lp";
-        processStartInfo.ArgumentList.Add("-d");
-        // A null printer name is passed as an empty destination argument rather than left out.
+        // A null printer name leaves out the destination, so lp prints to the default printer.
         // ArgumentList passes each value as its own argument, so names and paths with spaces need
         // no quoting.
-        processStartInfo.ArgumentList.Add(printerName ?? "");
+        if (printerName != null)
+        {
+            processStartInfo.ArgumentList.Add("-d");
+            processStartInfo.ArgumentList.Add(printerName);
+        }
         processStartInfo.ArgumentList.Add(filePath);
         processStartInfo.UseShellExecute = false;
         processStartInfo.CreateNoWindow = true;

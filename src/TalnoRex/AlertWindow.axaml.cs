@@ -11,7 +11,7 @@ namespace TalnoRex
     public partial class AlertWindow : Window
     {
         public static readonly StyledProperty<string> MessageProperty =
-            AvaloniaProperty.Register<AboutWindow, string>(nameof(Message), "");
+            AvaloniaProperty.Register<AlertWindow, string>(nameof(Message), "");
 
         public string Message
         {

@@ -12,7 +12,7 @@ namespace TalnoRex
     public partial class ConfirmWindow : Window
     {
             public static readonly StyledProperty<string> MessageProperty =
-                AvaloniaProperty.Register<AboutWindow, string>(nameof(Message), "");
+                AvaloniaProperty.Register<ConfirmWindow, string>(nameof(Message), "");
 
             public string Message
             {

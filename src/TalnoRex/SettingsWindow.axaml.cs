@@ -51,7 +51,7 @@ public partial class SettingsWindow : Window
     set => SetValue(PrintersProperty, value);
   }
   public static readonly StyledProperty<List<string>> PrintersProperty =
-      AvaloniaProperty.Register<RegistrationWindow, List<string>>(nameof(Printers), []);
+      AvaloniaProperty.Register<SettingsWindow, List<string>>(nameof(Printers), []);
 
   /// <summary>
   /// "Yes" if check printing is enabled, otherwise "No"

@@ -719,7 +719,7 @@ public sealed class CheckQueueWatcher : IDisposable
     {
         // The timer is created inside the loop so that RefreshNow's restart gets a fresh timer
         // instead of reusing a disposed one.
-        _timer = new PeriodicTimer(_interval);
+        var timer = _timer = new PeriodicTimer(_interval);
 
         try
         {
@@ -729,7 +729,7 @@ public sealed class CheckQueueWatcher : IDisposable
                 await PollOnceAsync(token);
 
                 // Wait for next tick (throws OperationCanceledException when token is cancelled)
-                if (!await _timer.WaitForNextTickAsync(token))
+                if (!await timer.WaitForNextTickAsync(token))
                     break;
             }
         }
