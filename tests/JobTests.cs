@@ -66,7 +66,7 @@ public class JobTests
         Stub.Click(window, "SubmitButton_Click");
         await Stub.Until(() => window.RegistrationResult == "OK" && !window.RegistrationInProgress);
         Assert.Equal("Counter 2", AppService.WorkStationInfo?.name);
-        Assert.Equal(SelreVo.CBR, AppService.App);
+        Assert.Equal(AppKind.CBR, AppService.App);
         Assert.Matches("^[0-9a-f]{32}$", AppService.Token);
     }
 

@@ -26,17 +26,17 @@ namespace TalnoRex
         public static bool CheckPrintEnabled { get; set; } = false;
         public static string UUID { get; set; } = string.Empty;
         public static string Token { get; set; } = string.Empty;
-        public static SelreVo App
+        public static AppKind App
         {
             get
             {
                 if (WorkStationInfo == null || WorkStationInfo.CBR == false || WorkStationInfo.ATWS == true)
                 {
-                    return SelreVo.ATWS;
+                    return AppKind.ATWS;
                 }
                 else
                 {
-                    return SelreVo.CBR;
+                    return AppKind.CBR;
                 }
             }
         }

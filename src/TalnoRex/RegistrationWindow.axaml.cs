@@ -161,7 +161,7 @@ public partial class RegistrationWindow : Window
             try
             {
                 Log.Info($"Attempting registration. UUID: {AppService.UUID}, Name: {WorkstationName}, Printer: {CheckPrinterName}");
-                var response = await AuthService.RegisterWorkstation(AppService.UUID, AppService.Token, WorkstationName, RegistrationCode, CheckPrinterName, AppService.GetAppVersion(), SelreVo.ATWS); // Prefer ATWS code
+                var response = await AuthService.RegisterWorkstation(AppService.UUID, AppService.Token, WorkstationName, RegistrationCode, CheckPrinterName, AppService.GetAppVersion(), AppKind.ATWS); // Prefer ATWS code
 
                 // Only the exact "BAD_CODE" answer triggers the second attempt. Other answers and
                 // exceptions do not.
@@ -169,7 +169,7 @@ public partial class RegistrationWindow : Window
                 {
                     // The code may be a CBR code, retry with that app.
                     Log.Info("Registration code rejected for ATWS. Retrying as CBR.");
-                    response = await AuthService.RegisterWorkstation(AppService.UUID, AppService.Token, WorkstationName, RegistrationCode, CheckPrinterName, AppService.GetAppVersion(), SelreVo.CBR);
+                    response = await AuthService.RegisterWorkstation(AppService.UUID, AppService.Token, WorkstationName, RegistrationCode, CheckPrinterName, AppService.GetAppVersion(), AppKind.CBR);
                 }
 
                 RegistrationResult = response;

@@ -71,9 +71,9 @@ public static class AuthService
 
     /// <summary>
     /// Returns the raw reply text, or an empty string when the request fails. CB carries the
-    /// integer value of the SelreVo enum.
+    /// integer value of the AppKind enum.
     /// </summary>
-    public static async Task<String> GetToken(string uuid, SelreVo app = SelreVo.ATWS)
+    public static async Task<String> GetToken(string uuid, AppKind app = AppKind.ATWS)
     {
         var forms = new Dictionary<string, string>
         {
@@ -175,7 +175,7 @@ public static class AuthService
     /// null.
     /// </summary>
     public static async Task<List<CheckInfo>?> ListChecks(string uuid, 
-                                                         SelreVo app = SelreVo.ATWS,
+                                                         AppKind app = AppKind.ATWS,
                                                          CancellationToken ct = default)
     {
 
@@ -237,7 +237,7 @@ public static class AuthService
     /// CheckNumber, CheckDate and PaymentAmount are required and make the result null when absent
     /// or malformed.
     /// </summary>
-    public static async Task<CheckInfo?> GetCheck(string uuid, int checkNum, SelreVo app = SelreVo.ATWS)
+    public static async Task<CheckInfo?> GetCheck(string uuid, int checkNum, AppKind app = AppKind.ATWS)
     {
         var chk = new CheckInfo();
         var xdoc = new XmlDocument();
@@ -382,7 +382,7 @@ public static class AuthService
     /// Succeeds only when the reply body is exactly "OK". Any other text, a failed request or an
     /// empty reply gives false.
     /// </summary>
-    public static async Task<bool> GetLock(string uuid, int checkNum, SelreVo app = SelreVo.ATWS)
+    public static async Task<bool> GetLock(string uuid, int checkNum, AppKind app = AppKind.ATWS)
     {
         var parms = new Dictionary<string, string>
         {
@@ -402,7 +402,7 @@ public static class AuthService
     /// Sends the same parameters as GetLock with the "unlock" action and uses the same exact "OK"
     /// test.
     /// </summary>
-    public static async Task<bool> ClearLock(string uuid, int checkNum, SelreVo app = SelreVo.ATWS)
+    public static async Task<bool> ClearLock(string uuid, int checkNum, AppKind app = AppKind.ATWS)
     {
         var parms = new Dictionary<string, string>
         {
@@ -422,14 +422,14 @@ public static class AuthService
     /// Returns the reply text unchanged for the caller to interpret; a failed request yields an
     /// empty string.
     /// </summary>
-    public static async Task<string> CheckPrinted(string uuid, int checkNum, SelreVo cb = SelreVo.ATWS)
+    public static async Task<string> CheckPrinted(string uuid, int checkNum, AppKind app = AppKind.ATWS)
     {
         var XMLresp = await Post(new Dictionary<string, string>
         {
             {"action", "printed"},
             {"UUID", uuid},
             {"chknum", checkNum.ToString()},
-            { "CB", ((int)cb).ToString() }
+            { "CB", ((int)app).ToString() }
         });
 
         Log.Debug($"Check printed response for check #{checkNum}: {XMLresp}");
@@ -605,7 +605,7 @@ public static class AuthService
                                                           string registrationCode, 
                                                           string printerName, 
                                                           float version,
-                                                          SelreVo app = SelreVo.ATWS)
+                                                          AppKind app = AppKind.ATWS)
     {
         var data = new Dictionary<string, string>
         {
