@@ -190,11 +190,11 @@ namespace TalnoRex
             var voidLine = new XPen(XColor.FromKnownColor(XKnownColor.Gainsboro), pc(1));
             XFont fontASmall = new XFont("Microsoft Sans Serif", 8);
             XFont fontSmall = new XFont("Arial", 8);
-            XFont fontSmallItalic = new XFont("Arial", 8, XFontStyleEx.Underline);
+            XFont fontSmallUnderline = new XFont("Arial", 8, XFontStyleEx.Underline);
             XFont fontMedium = new XFont("Times New Roman", 12);
             XFont fontLarge = new XFont("Arial", 13, XFontStyleEx.Bold);
             XFont fontExtraLarge = new XFont("Arial", 16);
-            XFont font105 = new XFont("Arial", 9.5);
+            XFont font95 = new XFont("Arial", 9.5);
             XFont font9 = new XFont("Arial", 9);
             XFont fontTopLine = new XFont("Arial", 9.5, XFontStyleEx.Bold);
             XFont fontMICR = new XFont("Microsoft Sans Serif", 6);
@@ -224,19 +224,19 @@ namespace TalnoRex
                 pc(positionOffsetUpDown + 12), left);
             gPage.DrawString(check.CheckTopRightString, fontSmall, XBrushes.Black, pc(positionOffsetLeftRight + 800),
                 pc(positionOffsetUpDown + 12), right);
-            gPage.DrawString(check.RoutingCode, fontSmallItalic, XBrushes.Black, pc(positionOffsetLeftRight + 620),
+            gPage.DrawString(check.RoutingCode, fontSmallUnderline, XBrushes.Black, pc(positionOffsetLeftRight + 620),
                 pc(positionOffsetUpDown + 28), center);
             gPage.DrawString(check.ABAnumber, fontSmall, XBrushes.Black, pc(positionOffsetLeftRight + 620),
                 pc(positionOffsetUpDown + 41), center);
             gPage.DrawString(check.CompanyName, fontLarge, XBrushes.Black, pc(positionOffsetLeftRight + 279),
                 pc(positionOffsetUpDown + 27), center);
-            gPage.DrawString(check.Street, font105, XBrushes.Black, pc(positionOffsetLeftRight + 279),
+            gPage.DrawString(check.Street, font95, XBrushes.Black, pc(positionOffsetLeftRight + 279),
                 pc(positionOffsetUpDown + 45), center);
             // The payee box runs from 95 to 650, ending before the "$" at 666, and clips longer
             // names.
             DrawStringClipped(gPage, check.Payee, fontMedium, XBrushes.Black,
-                new XRect(pc((int)positionOffsetLeftRight + 95),
-                    pc((int)positionOffsetUpDown + 114), pc(555), pc(18)),
+                new XRect(pc(positionOffsetLeftRight + 95),
+                    pc(positionOffsetUpDown + 114), pc(555), pc(18)),
                 left);
             // The extra 3.3 points nudge the right-aligned check number slightly left of the 800
             // mark; the stubs repeat the same shift.
@@ -259,16 +259,16 @@ namespace TalnoRex
                     pc(715), pc(18)), left);
             gPage.DrawString(check.BankName, fontTopLine, XBrushes.Black,
                 pc(positionOffsetLeftRight + 27), pc(positionOffsetUpDown + 180), left);
-            gPage.DrawString(check.tbl_BankAccounts_Street, font105, XBrushes.Black,
+            gPage.DrawString(check.tbl_BankAccounts_Street, font95, XBrushes.Black,
                 pc(positionOffsetLeftRight + 27), pc(positionOffsetUpDown + 196), left);
 
             gPage.DrawString(check.AuxTitle1, fontASmall, XBrushes.Black,
                 pc(positionOffsetLeftRight + 306), pc(positionOffsetUpDown + 195), right);
             gPage.DrawString(check.AuxTitle2, fontASmall, XBrushes.Black,
                 pc(positionOffsetLeftRight + 590), pc(positionOffsetUpDown + 193), right);
-            gPage.DrawString(check.CauseNo, font105, XBrushes.Black,
+            gPage.DrawString(check.CauseNo, font95, XBrushes.Black,
                 pc(positionOffsetLeftRight + 316), pc(positionOffsetUpDown + 195), left);
-            gPage.DrawString(check.TaxWarrantNo, font105, XBrushes.Black,
+            gPage.DrawString(check.TaxWarrantNo, font95, XBrushes.Black,
                 pc(positionOffsetLeftRight + 600), pc(positionOffsetUpDown + 195), left);
             gPage.DrawString(check.VoidAfterLine1, fontASmall, XBrushes.Black,
                 pc(positionOffsetLeftRight + 408), pc(positionOffsetUpDown + 219), center);
@@ -285,10 +285,10 @@ namespace TalnoRex
             // units.
             if (check.Suite != "")
             {
-                gPage.DrawString(check.Suite, font105, XBrushes.Black,
+                gPage.DrawString(check.Suite, font95, XBrushes.Black,
                     pc(positionOffsetLeftRight + 279),
                     pc(positionOffsetUpDown + 58), center);
-                gPage.DrawString(check.CityStateZipCode, font105, XBrushes.Black,
+                gPage.DrawString(check.CityStateZipCode, font95, XBrushes.Black,
                     pc(positionOffsetLeftRight + 279),
                     pc(positionOffsetUpDown + 71), center);
                 gPage.DrawString(check.PhoneNumber, font9, XBrushes.Black,
@@ -297,7 +297,7 @@ namespace TalnoRex
             }
             else
             {
-                gPage.DrawString(check.CityStateZipCode, font105, XBrushes.Black,
+                gPage.DrawString(check.CityStateZipCode, font95, XBrushes.Black,
                     pc(positionOffsetLeftRight + 279),
                     pc(positionOffsetUpDown + 58), center);
                 gPage.DrawString(check.PhoneNumber, font9, XBrushes.Black,
@@ -310,18 +310,18 @@ namespace TalnoRex
             // block prints CityStateZipCode as given.
             if (check.tbl_BankAccounts_Suite != "")
             {
-                gPage.DrawString(check.tbl_BankAccounts_Suite, font105, XBrushes.Black,
+                gPage.DrawString(check.tbl_BankAccounts_Suite, font95, XBrushes.Black,
                     pc(positionOffsetLeftRight + 27),
                     pc(positionOffsetUpDown + 209),
                     left);
-                gPage.DrawString(cityStateZip, font105, XBrushes.Black,
+                gPage.DrawString(cityStateZip, font95, XBrushes.Black,
                     pc(positionOffsetLeftRight + 27),
                     pc(positionOffsetUpDown + 222),
                     left);
             }
             else
             {
-                gPage.DrawString(cityStateZip, font105, XBrushes.Black,
+                gPage.DrawString(cityStateZip, font95, XBrushes.Black,
                     pc(positionOffsetLeftRight + 27), pc(positionOffsetUpDown + 209), left);
             }
 
@@ -583,19 +583,19 @@ namespace TalnoRex
             double pdfWidth = pc(IMG_WIDTH);
             double pdfHeight = pc(IMG_HEIGHT);
 
-            // 1. Set a high-resolution bitmap area for text rendering
+            // Set a high-resolution bitmap area for text rendering
             int renderWidth = 1800;
             int renderHeight = 75;
             using var bitmap = new SKBitmap(renderWidth, renderHeight, false);
             using var skCanvas = new SKCanvas(bitmap);
             skCanvas.Clear(SKColors.Transparent);
 
-            // 2. Create text paint and configure the MICR font
+            // Create text paint and configure the MICR font
             using var paint = new SKPaint();
             paint.Color = SKColors.Black;
             paint.IsAntialias = true;
 
-            // 3. Load the MICR typeface from the font resolver
+            // Load the MICR typeface from the font resolver
             var resolver = GlobalFontSettings.FontResolver;
             // If there is no resolver or it returns no MICR face, nothing is drawn on the bitmap
             // and a blank transparent image is still placed.
@@ -625,14 +625,14 @@ namespace TalnoRex
                 skCanvas.DrawText(text, drawX, drawY, SKTextAlign.Left, font, paint);
             }
 
-            // 5. Export the high-res image to a memory stream for PDFsharp
+            // Export the high-res image to a memory stream for PDFsharp
             using var skImage = SKImage.FromBitmap(bitmap);
             using var data = skImage.Encode(SKEncodedImageFormat.Png, 100);
             using var pdfStream = new MemoryStream();
             data.SaveTo(pdfStream);
             pdfStream.Position = 0;
 
-            // 6. Draw the image perfectly scaled onto the PDF page
+            // Draw the image perfectly scaled onto the PDF page
             using var xImage = XImage.FromStream(pdfStream);
             gPage.DrawImage(xImage, x, y, pdfWidth, pdfHeight);
         }
