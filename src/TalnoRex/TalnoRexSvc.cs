@@ -363,9 +363,9 @@ public static class AuthService
 
             // Only text that parses to the integer 1 turns MICR printing on; a missing element,
             // "0" or non-numeric text leaves it off.
-            var mrcPrint = 0;
-            Int32.TryParse(node["PrintMICRLine"]?.InnerText, out mrcPrint);
-            chk.PrintMICRline = mrcPrint == 1;
+            var micrPrint = 0;
+            Int32.TryParse(node["PrintMICRLine"]?.InnerText, out micrPrint);
+            chk.PrintMICRline = micrPrint == 1;
 
             chk.CauseNo = node["CauseNo"]?.InnerText ?? "";
             chk.TaxWarrantNo = node["TaxWarrantNo"]?.InnerText ?? "";
@@ -392,10 +392,10 @@ public static class AuthService
             { "CB", ((int)app).ToString() }
         };
 
-        var XMLresp = await Post(parms);
-        Log.Debug($"Get lock response for check #{checkNum}: {XMLresp}");
+        var response = await Post(parms);
+        Log.Debug($"Get lock response for check #{checkNum}: {response}");
 
-        return XMLresp == "OK";
+        return response == "OK";
     }
 
     /// <summary>
@@ -412,10 +412,10 @@ public static class AuthService
             { "CB", ((int)app).ToString() }
         };
 
-        var XMLresp = await Post(parms);
-        Log.Debug($"Clear lock response for check #{checkNum}: {XMLresp}");
+        var response = await Post(parms);
+        Log.Debug($"Clear lock response for check #{checkNum}: {response}");
 
-        return XMLresp == "OK";
+        return response == "OK";
     }
 
     /// <summary>
@@ -424,7 +424,7 @@ public static class AuthService
     /// </summary>
     public static async Task<string> CheckPrinted(string uuid, int checkNum, AppKind app = AppKind.ATWS)
     {
-        var XMLresp = await Post(new Dictionary<string, string>
+        var response = await Post(new Dictionary<string, string>
         {
             {"action", "printed"},
             {"UUID", uuid},
@@ -432,9 +432,9 @@ public static class AuthService
             { "CB", ((int)app).ToString() }
         });
 
-        Log.Debug($"Check printed response for check #{checkNum}: {XMLresp}");
+        Log.Debug($"Check printed response for check #{checkNum}: {response}");
 
-        return XMLresp;
+        return response;
     }
 
     /// <summary>
@@ -470,11 +470,11 @@ public static class AuthService
     {
         try
         {
-            using (var downloadStrem = await _client.GetStreamAsync(url))
+            using (var downloadStream = await _client.GetStreamAsync(url))
             {
                 using (var fileStream = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    await downloadStrem.CopyToAsync(fileStream);
+                    await downloadStream.CopyToAsync(fileStream);
                     return true;
                 }
             }
@@ -497,7 +497,7 @@ public static class AuthService
     /// </summary>
     public static async Task<VersionInfo?> PreUpdate(string uuid)
     {
-        var USV = new VersionInfo();
+        var versionInfo = new VersionInfo();
 
         var raw = await Post(new Dictionary<string, string> 
         {
@@ -515,15 +515,15 @@ public static class AuthService
                 return null;
             }
 
-            USV.Version = Convert.ToSingle(data["version"]?.InnerText ?? "", System.Globalization.CultureInfo.InvariantCulture);
-            USV.Location = data["location"]?.InnerText ?? "";
+            versionInfo.Version = Convert.ToSingle(data["version"]?.InnerText ?? "", System.Globalization.CultureInfo.InvariantCulture);
+            versionInfo.Location = data["location"]?.InnerText ?? "";
         }
         catch
         {
             return null;
         }
 
-        return USV;
+        return versionInfo;
     }
 
     /// <summary>
