@@ -26,7 +26,7 @@ public static class PrinterService
         }
         else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
-            PrintOnMac(pdfFilePath, printerName);
+            PrintWithLp(pdfFilePath, printerName);
         }
         else
         {
@@ -77,7 +77,7 @@ public static class PrinterService
         printDocument.Print();
     }
 
-    private static void PrintOnMac(string filePath, string printerName)
+    private static void PrintWithLp(string filePath, string printerName)
     {
         ProcessStartInfo processStartInfo = new ProcessStartInfo();
         processStartInfo.FileName = "lp";
