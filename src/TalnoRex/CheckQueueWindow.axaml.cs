@@ -23,11 +23,11 @@ public partial class CheckQueueWindow : Window
     /// Bound in XAML: true shows the spinning icon and hides the list.
     /// </summary>
     public static readonly StyledProperty<bool> IsRefreshingProperty =
-        AvaloniaProperty.Register<CheckQueueWindow, bool>(nameof(IsRefreshingProperty), false);
+        AvaloniaProperty.Register<CheckQueueWindow, bool>(nameof(IsRefreshing), false);
 
     public static readonly StyledProperty<System.Collections.ObjectModel.ObservableCollection<CheckInfo>> ChecksProperty =
         AvaloniaProperty.Register<CheckQueueWindow, System.Collections.ObjectModel.ObservableCollection<CheckInfo>>(
-            nameof(ChecksProperty), new System.Collections.ObjectModel.ObservableCollection<CheckInfo>());
+            nameof(Checks), new System.Collections.ObjectModel.ObservableCollection<CheckInfo>());
 
     /// <summary>
     /// Replaced wholesale rather than edited in place, which rebinds the ListBox's ItemsSource.
