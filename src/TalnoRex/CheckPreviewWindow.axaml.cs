@@ -148,8 +148,7 @@ public partial class CheckPreviewWindow : Window
     /// </summary>
     async void ZoomInCommandBarButton_Click(object? sender, RoutedEventArgs e)
     {
-        double nextZoom = ZoomLevel;
-        nextZoom = nextZoom + 0.1;
+        double nextZoom = ZoomLevel + 0.1;
         if (nextZoom > 1)
         {
             nextZoom = 1.0;
@@ -162,8 +161,7 @@ public partial class CheckPreviewWindow : Window
     /// </summary>
     async void ZoomOutCommandBarButton_Click(object? sender, RoutedEventArgs e)
     {
-        double nextZoom = ZoomLevel;
-        nextZoom = nextZoom - 0.1;
+        double nextZoom = ZoomLevel - 0.1;
         if (nextZoom < 0.1)
         {
             nextZoom = 0.1;
